@@ -120,7 +120,8 @@ namespace Client
                 // 3) Converto il contenuto in stringa UTF-8
                 return Encoding.UTF8.GetString(messageBuffer);
             }
-            catch (Exception)
+            // Un errore di lettura, come il time out, arriva a Main che lo stampa.
+            catch (Exception ex) when (ex is not IOException)
             {
                 return "errore";
             }
